@@ -31,7 +31,7 @@ namespace SafeLogoutTimer
         private void Awake()
         {
             _instance = this;
-            Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, PluginGuid);
+            new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
             Logger.LogInfo($"{PluginName} {PluginVersion} loaded; timer={LogoutSeconds}s, Alt+F4 ignored");
         }
 
