@@ -107,9 +107,9 @@ namespace SafeLogoutTimer
                 }
 
                 // Check movement
-                float movedDistance = (player.transform.position - _countdownStartPosition).sqrMagnitude;
-                float tolerance = MovementToleranceMeters * MovementToleranceMeters;
-                if (movedDistance > tolerance)
+                float sqrMovedDistance = (player.transform.position - _countdownStartPosition).sqrMagnitude;
+                float sqrTolerance = MovementToleranceMeters * MovementToleranceMeters;
+                if (sqrMovedDistance > sqrTolerance)
                 {
                     CancelCountdown("Wylogowanie anulowane — poruszyłeś się");
                     yield break;
